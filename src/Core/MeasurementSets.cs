@@ -1,0 +1,14 @@
+/*
+ * Result types for loading measurements: the store, other versions' raw JSON, and a count of
+ * skipped entries.
+ */
+using System.Text.Json;
+
+namespace ExactNumbers.Core;
+
+public sealed record OtherVersion(string Version, string Json);
+
+public sealed record MeasureLoad(
+    MeasureStore Store,
+    IReadOnlyList<OtherVersion> Others,
+    int Skipped);

@@ -1,0 +1,12 @@
+/*
+ * The four character stats the mod works with.
+ */
+namespace ExactNumbers.Core;
+
+public enum Stat
+{
+    Satiety,
+    Morale,
+    Stamina,
+    Vitality,
+}
