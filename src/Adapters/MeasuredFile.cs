@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using ExactNumbers.Core;
-using ExactNumbers.Core.Json;
 
 namespace ExactNumbers.Adapters;
 

@@ -122,7 +122,7 @@ public sealed class MeasureStore
             return null;
         }
 
-        var kind = sample.IsRate ? MeasureKind.Rate : MeasureKind.Absolute;
+        var kind = sample.IsRate ? MeasureKind.PerHour : MeasureKind.PerUse;
         var seen = new MeasuredAmount(sample.Amount, sample.Reach);
         var old = Find(sample.Key);
         // A sample of the other kind replaces the old record entirely, resetting its count, range

@@ -5,29 +5,6 @@
  */
 namespace ExactNumbers.Core;
 
-/// <summary>两级判据分出来的档位</summary>
-public enum TickVerdict
-{
-    /// <summary>非属性变更,不计</summary>
-    NotChipStat,
-    /// <summary>操作:计入 Count</summary>
-    Kept,
-    /// <summary>操作,但写成 0,不计入</summary>
-    Zero,
-    /// <summary>级联依赖,不计</summary>
-    Dependency,
-    /// <summary>没有实际变更记录</summary>
-    NoChange,
-    /// <summary>操作,但属性侧截断吃掉了值</summary>
-    Clamped,
-    /// <summary>活动奖励</summary>
-    Reward,
-    /// <summary>非操作触发</summary>
-    NotAction,
-    /// <summary>非家具或没有 ConfigId</summary>
-    NotFurniture,
-}
-
 /// <summary>
 /// 「这次调用该不该算」的两级判据。纯函数,不碰 Unity。<br/>
 /// 名字 / src 不进判据。

@@ -53,9 +53,9 @@ public static class WarmUp
         // The -12 Satiety change matches the menu button's Satiety:-12 delta, and the action and
         // function ids match the use started below.
         var tick = new CostCall("Satiety", Stat.Satiety, -12, 1, "Action", true, false, "Furniture",
-            true, Furniture, new StatChange(-12, 50, 38), 100, ActionId, Func);
+            true, Furniture, new StatChange(-12, 50, 38), 100, ActionId, Func, 0);
         // Play, Cost and End run in this order so the tick falls inside an open use.
-        measurer.Play(new UseStart(ActionId, 1, Func));
+        measurer.Play(new UseStart(ActionId, 1, Func, false, 0));
         measurer.Cost(tick);
         measurer.End(ActionId, false, 60);
         measurer.TakeChanged();
