@@ -18,7 +18,7 @@ namespace ExactNumbers.Core
     /// <summary>Reads preview rows such as "Stamina:+5;MaxMorale:+3" and writes them the game's way.</summary>
     public static class PreviewText
     {
-        private const char MinusSign = '−';
+        internal const char MinusSign = '−';
         private const int OneMarkUpTo = 10;
         private const int TwoMarksUpTo = 30;
 
