@@ -32,11 +32,11 @@ public sealed record CostCall(
     /// <remarks>数值直接写成 Value 而不是叠加</remarks>
     bool IsFillTo = false)
 {
-    /// <summary>奖励调用的 ArgsType</summary>
-    public const string RewardArgsType = "None";
+    /// <summary>奖励调用的 ArgsType:EffectArgsType.Success</summary>
+    public const string RewardArgsType = "Success";
 
-    /// <summary>奖励调用的 Source</summary>
-    public const string RewardSource = "DynamicEvent";
+    /// <summary>奖励调用的 Source:VitalityChangeSourceType.Skill</summary>
+    public const string RewardSource = "Skill";
 
     /// <summary>
     /// 不截断时本应到达的值:变更前的值加上想改的量。没有变更记录时为 null。
