@@ -118,8 +118,11 @@ namespace BepInEx.Configuration
             }
         }
 
+        /// <summary>The setting's entry: the one already bound, else a new one with the file's value or the default.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
+            if (_entries.OfType<ConfigEntry<T>>().FirstOrDefault(entry => entry.Section == section && entry.Key == key) is { } bound)
+                return bound;
             var value = _written.TryGetValue((section, key), out var text)
                 ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)
                 : defaultValue;

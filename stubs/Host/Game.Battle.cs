@@ -19,6 +19,7 @@ namespace GameCore.HotUpdate.Battle.Logic
         /// <summary>Stand-in: the in-game clock in seconds.</summary>
         public int TotalSeconds;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public int GetTotalSeconds() => TotalSeconds;
     }
 

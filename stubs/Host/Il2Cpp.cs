@@ -73,6 +73,8 @@ namespace Il2CppSystem.Collections.Generic
         }
 
         public bool TryGetValue(TKey key, out TValue value) => _items.TryGetValue(key, out value);
+
+        public bool Remove(TKey key) => _items.Remove(key);
     }
 
     public class List<T> : Object
