@@ -160,9 +160,8 @@ namespace BepInEx.Unity.IL2CPP
         public T AddComponent<T>() where T : MonoBehaviour => GameLoop.Add<T>();
     }
 
-    public sealed class PluginInfo(BepInPlugin metadata, BasePlugin instance)
+    public sealed class PluginInfo(BasePlugin instance)
     {
-        public BepInPlugin Metadata { get; } = metadata;
         public BasePlugin Instance { get; } = instance;
     }
 
@@ -180,7 +179,7 @@ namespace BepInEx.Unity.IL2CPP
             var plugin = (BasePlugin)Activator.CreateInstance(pluginType);
             plugin.Log = Logger.CreateLogSource(metadata.Name);
             plugin.Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
-            Plugins[metadata.GUID] = new PluginInfo(metadata, plugin);
+            Plugins[metadata.GUID] = new PluginInfo(plugin);
             plugin.Load();
             return plugin;
         }

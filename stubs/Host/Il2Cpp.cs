@@ -50,11 +50,7 @@ namespace Il2CppSystem
     {
         private static readonly System.Collections.Concurrent.ConcurrentDictionary<System.Type, Type> Types = new();
 
-        private Type(System.Type managed) => FullName = managed.FullName;
-
-        public string FullName { get; }
-
-        internal static Type Of(System.Type managed) => Types.GetOrAdd(managed, type => new Type(type));
+        internal static Type Of(System.Type managed) => Types.GetOrAdd(managed, _ => new Type());
     }
 }
 
@@ -63,8 +59,6 @@ namespace Il2CppSystem.Collections.Generic
     public class Dictionary<TKey, TValue> : Object
     {
         private readonly System.Collections.Generic.Dictionary<TKey, TValue> _items = new();
-
-        public int Count => _items.Count;
 
         public TValue this[TKey key]
         {

@@ -153,6 +153,13 @@ public sealed class JobTests
         Assert.Contains("\"recipes\":{\"recipe_67\":\"@670/72/Morale:+13\"}", answer);
         Assert.Contains("\"@670/72/Morale:+13\":[{\"k\":\"gain\",\"v\":\"++\",\"s\":\"+13.5\"", answer);
         Assert.Contains("\"Morale:+14\":[{\"k\":\"gain\",\"v\":\"++\",\"s\":\"~+14\"", answer);
+
+        // The game replaces its furniture table: the choice is read again from the new one.
+        ConfigManager.Instance._Config_Furniture_Dict = new();
+        PluginHost.Furniture(607, 670, (71, 1, "Morale:+12"));
+        Reducer_Web_ToolTable.GetOrBuildRecipeStatic(new Config_Item { ID = 69, TargetFurnitureID = 670, ProductAttrDelta = "Morale:+12" });
+        Assert.Contains("\"recipes\":{\"recipe_69\":\"@670/71/Morale:+12\"}",
+            _host.Say("game|9|8\u001EToolTable\u001EWebUI_ToolTable_Msg\u001E{\"recipes\":[{\"recipeKey\":\"recipe_69\",\"productAttrDelta\":\"Morale:+12\"}]}"));
     }
 
     [Fact]
@@ -239,10 +246,12 @@ public sealed class JobTests
     }
 
     [Fact]
-    public void Failures_AnUnknownMessageIsLogged_AndAFailingHookStopsMeasuringOnce()
+    public void Failures_AnUnknownMessageIsLoggedAndKeptFromTheGame_AndAFailingHookStopsMeasuringOnce()
     {
+        _host.View.HandleMessageEmitted("a message of the game's own");
         _host.Say("bogus");
         Assert.Contains("page said: slmod|exactnumbers|bogus", PluginHost.Log);
+        Assert.Equal(["a message of the game's own"], _host.View.GameReceived);
 
         var harmony = new Harmony("tests.failing-clock");
         harmony.Patch(AccessTools.Method(typeof(GameTimeManager), nameof(GameTimeManager.GetTotalSeconds)),
