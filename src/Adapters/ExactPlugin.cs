@@ -31,11 +31,12 @@ public sealed class ExactPlugin : BasePlugin
         var file = new MeasuredFile(Path.Combine(Paths.ConfigPath, "ExactNumbers.measured.json"),
             Application.version, log.Write);
         var trace = isTracing ? new BufferedTrace(log) : null;
-        var measurer = trace == null ? new Measurer(file.Load()) : new Measurer(file.Load(), trace.Write, trace.WriteCost);
+        Action<string>? traceLine = trace == null ? null : trace.Write;
+        var measurer = new Measurer(file.Load(), traceLine, trace == null ? null : trace.WriteCost);
         var recipes = new RecipeSites();
-        var measuring = new Measuring(measurer, file, recipes, trace == null ? _ => { } : trace.Write,
+        var measuring = new Measuring(measurer, file, recipes, traceLine ?? (_ => { }),
             trace == null ? () => { } : trace.Flush);
-        if (!MeasureHooks.Apply(harmony, measurer, recipes, log.Write, trace == null ? null : trace.Write))
+        if (!MeasureHooks.Apply(harmony, measurer, recipes, log.Write, traceLine))
             measuring = null;
 
         var session = new ExactSession(new WebPage(log.Write), new GameModifiers(log.Write), measuring,
