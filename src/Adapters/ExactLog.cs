@@ -22,7 +22,7 @@ internal sealed class ExactLog(ManualLogSource bepinex, string path)
     /// <summary>
     /// The size budget in bytes, checked before each line is appended.
     /// </summary>
-    private const long MaxBytes = 10_000_000;
+    private const long MaxBytes = LogBudget.DefaultMaxBytes;
 
     private readonly ManualLogSource _bepinex = bepinex;
     private readonly string _path = path;
@@ -110,7 +110,7 @@ internal sealed class ExactLog(ManualLogSource bepinex, string path)
         try
         {
             _bepinex.LogWarning($"{Path.GetFileName(_path)} is full and could not be moved aside "
-                + $"{3} times in a row ({ex.Message}); "
+                + $"{LogBudget.MaxFailedRotations} times in a row ({ex.Message}); "
                 + "nothing more is written to it this session");
         }
         catch (Exception)

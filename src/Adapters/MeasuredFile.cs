@@ -140,5 +140,5 @@ internal sealed class MeasuredFile
     /// <summary>
     /// Bounds what is read whole into memory at start.
     /// </summary>
-    private const long MaxFileBytes = 8_000_000;
+    private const long MaxFileBytes = MeasureFile.MaxBytes;
 }

@@ -141,8 +141,8 @@ public static class GameMessage
 
     /// <summary>
     /// A recipeKey given as a number keeps its raw JSON text, so 42 becomes "42" and 4.0 stays
-    /// "4.0". Any other kind becomes empty and is rejected, as is a blank delta, a delta over 1000
-    /// characters or a key over MaxRecipeKeyLength.
+    /// "4.0". Any other kind becomes empty and is rejected, as is a blank delta, a delta over
+    /// PageCommand.MaxPreviewLength characters or a key over MaxRecipeKeyLength.
     /// </summary>
     static RecipeProduct? ProductOf(JsonElement recipe)
     {
@@ -156,7 +156,7 @@ public static class GameMessage
             JsonValueKind.Number => key.GetRawText(),
             _ => ""
         };
-        return string.IsNullOrWhiteSpace(delta) || delta.Length > 1000 ||
+        return string.IsNullOrWhiteSpace(delta) || delta.Length > PageCommand.MaxPreviewLength ||
                id.Length is 0 or > MaxRecipeKeyLength
             ? null
             : new RecipeProduct(id, delta);
@@ -164,7 +164,7 @@ public static class GameMessage
 
     static void Add(string? preview, List<string> previews)
     {
-        if (string.IsNullOrWhiteSpace(preview) || preview.Length > 1000) return;
+        if (string.IsNullOrWhiteSpace(preview) || preview.Length > PageCommand.MaxPreviewLength) return;
         // Duplicates are compared ordinally with a linear scan, which MaxPreviews keeps short, and
         // the first occurrence decides the order.
         if (previews.Count >= MaxPreviews || previews.Contains(preview)) return;

@@ -83,7 +83,7 @@ public sealed class Measurer(MeasureStore store, Action<string> trace = null, Ac
     public void CloseReward()
     {
         _tracker.CloseReward();
-        _trace("reward end");
+        _trace(TraceText.RewardClosed);
     }
 
     /// <summary>Ends a use and keeps what it measured.</summary>

@@ -227,7 +227,7 @@ public sealed class UseTracker
             if (!isIndefinite) return null;
             // A rate needs two ticks to span any time at all.
             if (_ticks < 2 || _firstAt < 0 || _lastAt < 0) return "too few changes for a rate";
-            return _lastAt - _firstAt >= SecondsPerHour ? null : "ran under an in-game hour";
+            return _lastAt - _firstAt >= MinRateSeconds ? null : "ran under an in-game hour";
         }
 
         public UseSample Sample(MeasureKey key, bool isIndefinite)
