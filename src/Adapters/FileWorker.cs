@@ -21,7 +21,7 @@ internal sealed class FileWorker
 
     public bool IsBusy => !_running.IsCompleted;
 
-    public void Start(System.Action work)
+    public void Start(Action work)
     {
         // Replaces the previous task without waiting for it; ExactSession starts work only when
         // IsBusy is false.

@@ -15,9 +15,6 @@ using GameCore.HotUpdate;
 using GameCore.HotUpdate.Battle.Logic;
 using GameCore.HotUpdate.ReduxUI;
 using HarmonyLib;
-using Attributes = GameCore.HotUpdate.Battle.Logic.AttributeComponent;
-using Behavior = GameCore.HotUpdate.Battle.Logic.ActionComponent;
-using Manager = GameCore.HotUpdate.Battle.Logic.ActionManager;
 
 namespace ExactNumbers.Adapters
 {
@@ -43,7 +40,7 @@ namespace ExactNumbers.Adapters
         /// <summary>The crafting recipes for measuring the furniture that preview them.</summary>
         private static RecipeSites? _recipes;
         /// <summary>The open cost calls, innermost last.</summary>
-        private static System.Collections.Generic.List<Frame> Frames { get; } = new();
+        private static List<Frame> Frames { get; } = new();
         /// <summary>The recommend choice read for each furniture.</summary>
         private static BriefChoices Briefs { get; } = new();
         /// <summary>Whether tracing is on.</summary>
@@ -71,8 +68,8 @@ namespace ExactNumbers.Adapters
         /// the core stat or action hooks cannot be installed. The crafting hooks are optional, so
         /// their failure is only logged.
         /// </summary>
-        public static bool Apply(Harmony harmony, Measurer measurer, RecipeSites recipes, System.Action<string> log,
-            System.Action<string>? trace)
+        public static bool Apply(Harmony harmony, Measurer measurer, RecipeSites recipes, Action<string> log,
+            Action<string>? trace)
         {
             _measurer = measurer;
             _recipes = recipes;
@@ -86,7 +83,7 @@ namespace ExactNumbers.Adapters
                 // The cost hook is a prefix and postfix pair, so a frame is open before the game
                 // raises its change event and is closed afterwards. The argument list picks one
                 // overload.
-                Patch(harmony, typeof(Attributes), nameof(Attributes.CostAttrValue),
+                Patch(harmony, typeof(AttributeComponent), nameof(AttributeComponent.CostAttrValue),
                     [typeof(AttrName), typeof(float), typeof(long), typeof(EffectArgsType),
                      typeof(bool), typeof(bool), typeof(VitalityChangeSourceType), typeof(int)],
                     nameof(BeforeCost), nameof(AfterCost));
@@ -95,11 +92,11 @@ namespace ExactNumbers.Adapters
                 Patch(harmony, typeof(BTEffectManager), nameof(BTEffectManager.TriggerAttrChange),
                     [typeof(long), typeof(AttrName), typeof(float), typeof(float), typeof(float), typeof(long)],
                     nameof(SeeChange));
-                Patch(harmony, typeof(Behavior), nameof(Behavior.PlayAction),
+                Patch(harmony, typeof(ActionComponent), nameof(ActionComponent.PlayAction),
                     null, nameof(BeforePlay));
-                Patch(harmony, typeof(Behavior), nameof(Behavior.RemoveActionCall),
+                Patch(harmony, typeof(ActionComponent), nameof(ActionComponent.RemoveActionCall),
                     null, nameof(BeforeRemove), nameof(AfterRemove));
-                Patch(harmony, typeof(Manager), nameof(Manager.TryExecuteFurnitureFuncReward),
+                Patch(harmony, typeof(ActionManager), nameof(ActionManager.TryExecuteFurnitureFuncReward),
                     null, nameof(BeforeReward), nameof(AfterReward));
                 // The fill hooks bracket the effect's Run, so the cost call it makes on the same
                 // thread can be marked as a fill-to.
@@ -146,7 +143,7 @@ namespace ExactNumbers.Adapters
             return true;
         }
         /// <summary>Patches one game method, by an explicit argument list since the game has overloads.</summary>
-        private static void Patch(Harmony harmony, System.Type type, string name, System.Type[]? arguments,
+        private static void Patch(Harmony harmony, Type type, string name, Type[]? arguments,
             string? prefix = null, string? postfix = null)
         {
             // With no argument list the method is found by name alone; callers pass null for
@@ -158,7 +155,7 @@ namespace ExactNumbers.Adapters
             {
                 // Throwing lets Apply's catch treat a renamed or removed game method like any
                 // other patching failure.
-                throw new System.MissingMethodException(type.Name + "." + name);
+                throw new MissingMethodException(type.Name + "." + name);
             }
             // The prefix and postfix are found by name on this class, and Harmony binds their
             // parameters, such as __instance, __state and __result, by name.
@@ -174,7 +171,7 @@ namespace ExactNumbers.Adapters
             return id == System.Threading.Interlocked.Read(ref _heroId);
         }
         /// <summary>Opens a pairing frame and remembers which stat was being raised, if one was.</summary>
-        private static void BeforeCost(Attributes __instance, AttrName attrName, out Frame? __state)
+        private static void BeforeCost(AttributeComponent __instance, AttrName attrName, out Frame? __state)
         {
             // __state is set first so the postfix always gets a defined value. A null there means
             // no frame was opened, and the postfix then does nothing.
@@ -219,7 +216,7 @@ namespace ExactNumbers.Adapters
             }
         }
         /// <summary>Pairs the finished cost call with the change it fired, then reads it across.</summary>
-        private static void AfterCost(Attributes __instance, AttrName attrName, float value, long targetInstanceId,
+        private static void AfterCost(AttributeComponent __instance, AttrName attrName, float value, long targetInstanceId,
             EffectArgsType argsType, bool isDependency, VitalityChangeSourceType sourceType, int configId,
             Frame? __state)
         {
@@ -302,7 +299,7 @@ namespace ExactNumbers.Adapters
             }
         }
         /// <summary>Sees an use start and opens its measuring.</summary>
-        private static void BeforePlay(Behavior __instance, long targetId, Config_Action config)
+        private static void BeforePlay(ActionComponent __instance, long targetId, Config_Action config)
         {
             if (IsDormant || _measurer == null)
             {
@@ -338,7 +335,7 @@ namespace ExactNumbers.Adapters
             }
         }
         /// <summary>Remembers which action is ending, before the game breaks its parent chain.</summary>
-        private static void BeforeRemove(Behavior __instance, out Removing? __state)
+        private static void BeforeRemove(ActionComponent __instance, out Removing? __state)
         {
             __state = null;
             if (IsDormant)
@@ -704,11 +701,11 @@ namespace ExactNumbers.Adapters
             return GameSingleton.Existing<BattleLogicWorld>()?._GameTimeManager?.GetTotalSeconds() ?? -1;
         }
         /// <summary>The maximum one instance has for an attribute, 0 if it has no such maximum.</summary>
-        private static float MaxOf(Attributes attributes, AttrName attrName)
+        private static float MaxOf(AttributeComponent attributes, AttrName attrName)
         {
             // MaxAttrValueDic maps a stat to the attribute holding its maximum, and that
             // attribute's total is read from this instance.
-            var pairs = Attributes.MaxAttrValueDic;
+            var pairs = AttributeComponent.MaxAttrValueDic;
             return pairs != null && pairs.TryGetValue(attrName, out var max)
                 ? attributes.GetTotalValue_Int(max) : 0f;
         }

@@ -10,7 +10,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using BepInEx.Unity.IL2CPP;
 using ExactNumbers.Core;
-using BepInEx.Logging;
 
 namespace ExactNumbers.Adapters
 {
@@ -37,7 +36,7 @@ namespace ExactNumbers.Adapters
                 // Presence is judged only by the chainloader's plugin table, keyed by guid. A
                 // match does not prove the library has the needed member, which
                 // TryWatchWithToolkit checks.
-                return BepInEx.Unity.IL2CPP.IL2CPPChainloader.Instance.Plugins.ContainsKey(ToolkitGuid);
+                return IL2CPPChainloader.Instance.Plugins.ContainsKey(ToolkitGuid);
             }
         }
         /// <summary>Runs apply initially and again on every change of the entry.</summary>

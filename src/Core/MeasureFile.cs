@@ -192,7 +192,7 @@ public static class MeasureFile
     {
         if (element.ValueKind is not JsonValueKind.Object
             || Int(element, "f") is not { } furniture
-            || Int(element, "u") is not { } @func
+            || Int(element, "u") is not { } func
             || Text(element, "s") is not { } listedStat
             || StatNamed(listedStat) is not { } stat
             || KindNamed(Text(element, "k")) is not { } kind
@@ -208,7 +208,7 @@ public static class MeasureFile
         }
 
         return new MeasureRecord(
-            new MeasureKey(new MeasureSite(furniture, @func), stat),
+            new MeasureKey(new MeasureSite(furniture, func), stat),
             kind,
             listed,
             low,

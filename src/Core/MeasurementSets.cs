@@ -2,8 +2,6 @@
  * Result types for loading measurements: the store, other versions' raw JSON, and a count of
  * skipped entries.
  */
-using System.Text.Json;
-
 namespace ExactNumbers.Core;
 
 public sealed record OtherVersion(string Version, string Json);

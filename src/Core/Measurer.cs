@@ -5,8 +5,6 @@
  * ignores discarded outcomes and stores the rest. Sites whose records changed collect in a set
  * that TakeChanged empties, and each step sends a line to the trace.
  */
-using System.Collections.Concurrent;
-
 namespace ExactNumbers.Core;
 
 /// <summary>Builds measurements from events and keeps them.</summary>
