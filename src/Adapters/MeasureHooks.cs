@@ -298,7 +298,7 @@ namespace ExactNumbers.Adapters
                 Fail("reading a stat change", ex);
             }
         }
-        /// <summary>Sees an use start and opens its measuring.</summary>
+        /// <summary>Sees a use start and opens its measuring.</summary>
         private static void BeforePlay(ActionComponent __instance, long targetId, Config_Action config)
         {
             if (IsDormant || _measurer == null)
@@ -357,7 +357,7 @@ namespace ExactNumbers.Adapters
                 Fail("at the end of an action", ex);
             }
         }
-        /// <summary>Sees an use end, and whether an action is set to go on soon enough to keep the measuring.</summary>
+        /// <summary>Sees a use end, and whether an action is set to go on soon enough to keep the measuring.</summary>
         private static void AfterRemove(long btArgsId, bool forceBroken, Removing? __state)
         {
             if (__state == null || IsDormant || _measurer == null)

@@ -8,7 +8,7 @@ namespace ExactNumbers.Core
     public sealed record MenuState(int ConfigId, IReadOnlyList<MenuButton> Buttons);
 
     /// <summary>
-    /// One button of a menu: its action id and its preview text.
+    /// One button of a menu: its function id and its preview text.
     /// </summary>
     public sealed record MenuButton(int FuncId, string Preview);
 

@@ -19,7 +19,7 @@ public static class WarmUp
     public static string Run()
     {
         var store = new MeasureStore(0);
-        // The change callback does nothing, so the measured use is never reported.
+        // The trace does nothing, so the measured use is never reported.
         Measure(new Measurer(store, _ => { }, null));
         var labels = new LabelBook(store);
         var site = new MeasureSite(Furniture, Func);
