@@ -8,7 +8,6 @@ using ExactNumbers.Core;
 using GameCore.HotUpdate;
 using GameCore.HotUpdate.ReduxUI;
 using Il2CppInterop.Runtime;
-using Il2CppSystem;
 
 namespace ExactNumbers.Adapters
 {
